@@ -32,7 +32,9 @@ namespace BradaLor
                 }
             }
             catch { }
-            var userSid = WindowsIdentity.GetCurrent().User == null ? "unknown" : WindowsIdentity.GetCurrent().User.Value;
+            var userSid = "unknown";
+            try { userSid = WindowsIdentity.GetCurrent().User == null ? "unknown" : WindowsIdentity.GetCurrent().User.Value; }
+            catch (NotImplementedException) { }
             return CryptoTools.Sha256Hex(Encoding.UTF8.GetBytes("SYVAVEL|" + buildId + "|" + machineGuid + "|" + userSid));
         }
     }

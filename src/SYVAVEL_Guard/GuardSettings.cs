@@ -26,6 +26,7 @@ namespace BradaLor
         public string[] BlockedProcesses;
         public string[] RemoteControlProcesses;
         public string[] BlockedModuleTokens;
+        public string UpdateUrl;
 
         public static GuardSettings Load(string path)
         {
@@ -61,6 +62,7 @@ namespace BradaLor
             settings.ServerManagedPolicy = values.ContainsKey("ServerManagedPolicy") && ParseBool(values, "ServerManagedPolicy");
             settings.RemoteControlProcesses = ParseList(values, "RemoteControlProcesses");
             settings.BlockedModuleTokens = ParseList(values, "BlockedModuleTokens");
+            settings.UpdateUrl = values.ContainsKey("UpdateUrl") ? Required(values, "UpdateUrl") : null;
             return settings;
         }
 

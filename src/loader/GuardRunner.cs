@@ -145,10 +145,10 @@ namespace BradaLor
             KillGame();
         }
 
-        private List<ManifestEntry> VerifyManifest()
+        internal List<ManifestEntry> VerifyManifest(string root = null, bool allowNewerBuild = false)
         {
-            string manifestPath = Path.Combine(_root, "guard.manifest");
-            string signaturePath = Path.Combine(_root, "guard.manifest.sig");
+            string manifestPath = Path.Combine(root ?? _root, "guard.manifest");
+            string signaturePath = Path.Combine(root ?? _root, "guard.manifest.sig");
             if (!File.Exists(manifestPath) || !File.Exists(signaturePath))
                 throw new GuardViolation("Guard manifest is missing.");
             byte[] bytes = File.ReadAllBytes(manifestPath);
@@ -162,7 +162,8 @@ namespace BradaLor
                 throw new GuardViolation("Guard manifest signature verification failed.");
             _manifestHash = CryptoTools.Sha256Hex(bytes);
             string[] lines = Encoding.UTF8.GetString(bytes).Replace("\r", "").Split('\n');
-            if (lines.Length < 3 || lines[0] != "SYVAVEL-GUARD-MANIFEST-V1" || lines[1] != "build=SYVAVEL-PROD-20260907-10")
+            if (lines.Length < 3 || lines[0] != "SYVAVEL-GUARD-MANIFEST-V1"
+                || (allowNewerBuild ? string.CompareOrdinal(lines[1], "build=SYVAVEL-PROD-20260907-10") < 0 : lines[1] != "build=SYVAVEL-PROD-20260907-10"))
                 throw new GuardViolation("Guard manifest format is invalid.");
             var entries = new List<ManifestEntry>();
             for (int i = 2; i < lines.Length; i++)

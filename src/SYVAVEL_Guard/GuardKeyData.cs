@@ -1,0 +1,8 @@
+namespace BradaLor
+{
+    internal static class GuardKeyData
+    {
+        // Base64 of the publisher's RSA public key XML that verifies guard.manifest.sig.
+        public const string Value = "PFJTQUtleVZhbHVlPjxNb2R1bHVzPno0bnRNRjN2b0dUa3hGTERMQ3dQUHRlbStEbmFrN0VaZ21RWGRYeHJub2NHRlJRdlg0RG1mWFllQVlXVzZmYk9LczFwbHZPMXNMOXBlYmtZdGwyVnZFWUQxMndpN1hTVy9qUThzVW9vck1EUHoxSGgrbGFlS25GNExEdUVmdkJ0SHptZllBZTR4dnpNeGxET05mdkR3dXRPc2Ewb1g0SmJHdTltRHovQjhpTTFLdExRdi84dzFxRWhYMFJ0ZksvdENDY3pYS0l3YWFTOEtXTmZLVXZyVzNFZkhBcW5tNjBURmtmd2p1WmxOVkQ4MnVZbFdaT01TMVdGd01zeGxtNGQ0NjRtKzRqQXJORnFZcnZyZkRIOVhSTDdOdHJ5L3FiemxVMmtaZElqZ0xxdXdnQUZ1V0ttNVhDaXNSUmNNTDZlcm5vQ3dSbWpESTZuRC9xWTBHYlJDUT09PC9Nb2R1bHVzPjxFeHBvbmVudD5BUUFCPC9FeHBvbmVudD48L1JTQUtleVZhbHVlPg==";
+    }
+}

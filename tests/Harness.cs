@@ -48,6 +48,13 @@ namespace BradaLor.Tests
             catch (IOException) { return false; }
         }
 
+        public static bool GuardWindowShown()
+        {
+            var search = Start("xdotool", "search --onlyvisible --name \"SYVAVEL Guard\"");
+            search.WaitForExit();
+            return search.ExitCode == 0;
+        }
+
         public static void WaitFor(Func<bool> condition, int seconds = 30)
         {
             var until = DateTime.UtcNow.AddSeconds(seconds);

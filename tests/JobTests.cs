@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -62,6 +61,7 @@ namespace BradaLor.Tests
                 try
                 {
                     Harness.WaitFor(() => client.Log.Contains("Game started"));
+                    Assert.True(Harness.GuardWindowShown());
                     Assert.Equal(new[] { "HideAutoSkills=False", "HoldTarget=False", "HideHoldTarget=False", "SkillBox_Item_1=0", "HPUse=0", "HideAssist=False" },
                         File.ReadAllLines(options).Where(line => line.Contains("=")));
                     File.WriteAllText(options, File.ReadAllText(options).Replace("SkillBox_Item_1=0", "SkillBox_Item_1=12"));
@@ -83,7 +83,9 @@ namespace BradaLor.Tests
             using (var server = new StubServer())
             {
                 var client = new Client(server);
-                var guard = client.Guard("--silent --autoplay", "L2_SECONDS=2");
+                var guard = client.Guard("--silent --autoplay", "L2_SECONDS=3");
+                Harness.WaitFor(() => client.Log.Contains("Game started"));
+                Assert.False(Harness.GuardWindowShown());
                 Assert.True(guard.WaitForExit(60000));
                 Assert.Equal(0, guard.ExitCode);
                 Assert.False(Harness.Alive(client.GamePid));

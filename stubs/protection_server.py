@@ -33,31 +33,29 @@ def answer(message, options):
     payload = "|".join(parts[:-1])
     if parts[0] == "HELLO" and len(parts) == 9:
         _, version, build, install_id, hardware, manifest, stamp, nonce, signature = parts
-        if (version != "1" or build != options.build or not stamp.isdigit() or abs(time.time() - int(stamp)) > 300
-                or not hmac.compare_digest(signature.upper(), mac(MASTER_SECRET, payload))):
-            log("REFUSED " + message.strip())
-            return "DENIED"
-        session = secrets.token_hex(16)
-        key = hmac.new(MASTER_SECRET, ("SESSION|%s|%s|%s" % (session, nonce, install_id)).encode(), hashlib.sha256).digest()
-        with lock:
-            sessions[session] = [key, 0]
-        log("HELLO build=%s install=%s hardware=%s manifest=%s session=%s" % (build, install_id, hardware, manifest, session))
-        return "OK|%s|%d|%s" % (session, time.time(), nonce)
-    if parts[0] == "PING" and len(parts) == 7:
+        if (version == "1" and build == options.build and stamp.isdigit() and abs(time.time() - int(stamp)) <= 300
+                and hmac.compare_digest(signature.upper(), mac(MASTER_SECRET, payload))):
+            session = secrets.token_hex(16)
+            key = hmac.new(MASTER_SECRET, ("SESSION|%s|%s|%s" % (session, nonce, install_id)).encode(), hashlib.sha256).digest()
+            with lock:
+                sessions[session] = [key, 0]
+            log("HELLO build=%s install=%s hardware=%s manifest=%s session=%s" % (build, install_id, hardware, manifest, session))
+            return "OK|%s|%d|%s" % (session, time.time(), nonce)
+    elif parts[0] == "PING" and len(parts) == 7:
         _, session, _, sequence, status, digest, signature = parts
         with lock:
             state = sessions.get(session)
-            if (state is None or sequence != str(state[1] + 1)
-                    or not hmac.compare_digest(signature.upper(), mac(state[0], payload))):
-                log("REFUSED " + message.strip())
-                return "DENIED"
-            state[1] += 1
-        log("PING session=%s sequence=%s status=%s digest=%s" % (session, sequence, status, digest))
-        reply = "PONG|%d|%s" % (time.time(), sequence)
-        if options.policy:
-            reply += "|POLICY|%s|%s" % tuple(options.policy)
-            reply += "|" + mac(state[0], reply)
-        return reply
+            accepted = (state is not None and sequence == str(state[1] + 1)
+                        and hmac.compare_digest(signature.upper(), mac(state[0], payload)))
+            if accepted:
+                state[1] += 1
+        if accepted:
+            log("PING session=%s sequence=%s status=%s digest=%s" % (session, sequence, status, digest))
+            reply = "PONG|%d|%s" % (time.time(), sequence)
+            if options.policy:
+                reply += "|POLICY|%s|%s" % tuple(options.policy)
+                reply += "|" + mac(state[0], reply)
+            return reply
     log("REFUSED " + message.strip())
     return "DENIED"
 

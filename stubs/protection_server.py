@@ -1,8 +1,9 @@
 #!/usr/bin/env python3
 """Stand-in for the SYVAVEL protection server. Speaks what AttestationClient speaks: over Tcp one
 '\\n'-ended line per message on a kept-open connection, over Https one POST to the ServerPath per
-message. Checks each HELLO (mac, build id, time) and PING (session, mac, next sequence) and prints
-each accepted HELLO and each PING's status. Its master secret is its own copy of GuardSecrets'."""
+message. Checks each HELLO (mac, build id, time) and PING (session, mac, next sequence), signs each
+answer with the session key, and prints each accepted HELLO and each PING's status. Its master
+secret is its own copy of GuardSecrets'."""
 import argparse
 import base64
 import hashlib
@@ -40,7 +41,8 @@ def answer(message, options):
             with lock:
                 sessions[session] = [key, 0]
             log("HELLO build=%s install=%s hardware=%s manifest=%s session=%s" % (build, install_id, hardware, manifest, session))
-            return "OK|%s|%d|%s" % (session, time.time(), nonce)
+            reply = "OK|%s|%d" % (session, time.time())
+            return reply + "|" + mac(secrets.token_bytes(32) if options.unsigned == "hello" else key, reply)
     elif parts[0] == "PING" and len(parts) == 7:
         _, session, _, sequence, status, digest, signature = parts
         with lock:
@@ -54,8 +56,7 @@ def answer(message, options):
             reply = "PONG|%d|%s" % (time.time(), sequence)
             if options.policy:
                 reply += "|POLICY|%s|%s" % tuple(options.policy)
-                reply += "|" + mac(state[0], reply)
-            return reply
+            return reply if options.unsigned == "pong" else reply + "|" + mac(state[0], reply)
     log("REFUSED " + message.strip())
     return "DENIED"
 
@@ -103,6 +104,8 @@ def main():
     parser.add_argument("--build", default="SYVAVEL-PROD-20260907-10", help="the accepted build id")
     parser.add_argument("--policy", nargs=2, choices=["0", "1"], metavar=("BLOCK_HACK_TOOLS", "BLOCK_REMOTE_APPS"),
                         help="answer each PONG with this signed policy")
+    parser.add_argument("--unsigned", choices=["hello", "pong"],
+                        help="answer HELLO signed with a key other than the session's, or PING with PONG|time|sequence bare")
     options = parser.parse_args()
     servers = [TcpServer(("127.0.0.1", options.port), TcpHandler)]
     if options.https_port:

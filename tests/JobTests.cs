@@ -32,9 +32,11 @@ namespace BradaLor.Tests
         [InlineData("debugger", "A debugger is attached to SYVAVEL Guard.")]
         [InlineData("refused", "This client build was not accepted by the protection server.")]
         [InlineData("down", "Connection refused")]
+        [InlineData("unsigned hello", "The protection server could not be verified.")]
+        [InlineData("unsigned pong", "Protection heartbeat was lost: Invalid protection policy response.")]
         public void PreflightFailsWithTheReasonInTheLog(string fault, string reason)
         {
-            using (var server = new StubServer(fault == "refused" ? "--build SYVAVEL-PROD-20260101-01" : ""))
+            using (var server = new StubServer(fault == "refused" ? "--build SYVAVEL-PROD-20260101-01" : fault.StartsWith("unsigned") ? "--" + fault : ""))
             {
                 var client = new Client(server);
                 if (fault == "modified") File.AppendAllText(client["system\\l2.exe"], "#");

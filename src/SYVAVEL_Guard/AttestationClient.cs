@@ -49,6 +49,8 @@ namespace BradaLor
                 throw new GuardViolation("This client build was not accepted by the protection server.");
             _sessionId = parts[1];
             _sessionKey = CryptoTools.Hmac(GuardSecrets.GetMasterSecret(), "SESSION|" + _sessionId + "|" + nonce + "|" + _installId);
+            if (!CryptoTools.HmacHex(_sessionKey, string.Join("|", parts, 0, 3)).Equals(parts[3], StringComparison.OrdinalIgnoreCase))
+                throw new GuardViolation("The protection server could not be verified.");
             _sequence = 0;
             GuardLog.Write("Attestation session established over " + _settings.Transport + ".");
         }
@@ -120,26 +122,26 @@ namespace BradaLor
         private void ApplyPolicy(string response)
         {
             var parts = response.Split('|');
-            if (parts.Length == 3 && !_settings.ServerManagedPolicy)
-                return;
+            var signedFields = parts.Length == 4 && !_settings.ServerManagedPolicy ? 3 : 6;
             long serverTime, sequence;
-            if (parts.Length != 7
+            if (parts.Length != signedFields + 1
                 || parts[0] != "PONG"
-                || parts[3] != "POLICY"
+                || (signedFields == 6 && (parts[3] != "POLICY"
                 || (parts[4] != "0" && parts[4] != "1")
-                || (parts[5] != "0" && parts[5] != "1")
+                || (parts[5] != "0" && parts[5] != "1")))
                 || !long.TryParse(parts[1], out serverTime)
                 || serverTime <= 0
                 || Math.Abs(CryptoTools.UnixTime() - serverTime) > 180
                 || !long.TryParse(parts[2], out sequence)
                 || sequence != _sequence
-                || !System.Text.RegularExpressions.Regex.IsMatch(parts[6], "^[A-Fa-f0-9]{64}\\z"))
+                || !System.Text.RegularExpressions.Regex.IsMatch(parts[signedFields], "^[A-Fa-f0-9]{64}\\z"))
                 throw new IOException("Invalid protection policy response.");
 
-            var expected = CryptoTools.HmacHex(_sessionKey, string.Join("|", parts, 0, 6));
+            var expected = CryptoTools.HmacHex(_sessionKey, string.Join("|", parts, 0, signedFields));
             int difference = 0;
-            for (int i = 0; i < expected.Length; i++) difference |= expected[i] ^ char.ToUpperInvariant(parts[6][i]);
+            for (int i = 0; i < expected.Length; i++) difference |= expected[i] ^ char.ToUpperInvariant(parts[signedFields][i]);
             if (difference != 0) throw new IOException("Protection policy signature is invalid.");
+            if (signedFields == 3) return;
 
             _settings.BlockHackTools = parts[4] == "1";
             _settings.BlockRemoteApps = parts[5] == "1";

@@ -57,8 +57,8 @@ namespace BradaLor
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             var autoPlay = args.Any(value => value.Equals("--autoplay", StringComparison.OrdinalIgnoreCase));
-            var autoUpdate = args.Any(value => value.Equals("--silent", StringComparison.OrdinalIgnoreCase));
-            Application.Run(new GuardForm(autoPlay, autoUpdate));
+            var silent = args.Any(value => value.Equals("--silent", StringComparison.OrdinalIgnoreCase));
+            Application.Run(new GuardForm(autoPlay, silent));
         }
     }
 

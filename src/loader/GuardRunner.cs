@@ -320,7 +320,7 @@ namespace BradaLor
             if (!File.Exists(optionPath)) throw new GuardViolation("Client options file is missing.");
             string[] lines = File.ReadAllLines(optionPath, Encoding.Default);
             bool changed = false;
-            bool foundSilentKey = false;
+            bool foundHideAutoSkills = false;
             bool foundHoldTarget = false;
             bool foundHideHoldTarget = false;
             bool foundHideAssist = false;
@@ -332,7 +332,7 @@ namespace BradaLor
                 string key = trimmed.Substring(0, separator).Trim();
                 if (key.Equals("HideAutoSkills", StringComparison.OrdinalIgnoreCase))
                 {
-                    foundSilentKey = true;
+                    foundHideAutoSkills = true;
                     changed |= ReplaceOptionValue(lines, i, key, "False");
                 }
                 else if (key.Equals("HoldTarget", StringComparison.OrdinalIgnoreCase))
@@ -360,7 +360,7 @@ namespace BradaLor
                 }
             }
             var additions = new List<string>();
-            if (!foundSilentKey) additions.Add("HideAutoSkills=False");
+            if (!foundHideAutoSkills) additions.Add("HideAutoSkills=False");
             if (!foundHoldTarget) additions.Add("HoldTarget=False");
             if (!foundHideHoldTarget) additions.Add("HideHoldTarget=False");
             if (!foundHideAssist) additions.Add("HideAssist=False");
@@ -384,7 +384,7 @@ namespace BradaLor
         {
             string optionPath = SafePath("system\\Option.ini");
             if (!File.Exists(optionPath)) throw new GuardViolation("Client options file was removed.");
-            bool foundSilentKey = false;
+            bool foundHideAutoSkills = false;
             bool foundHoldTarget = false;
             bool foundHideHoldTarget = false;
             bool foundHideAssist = false;
@@ -397,7 +397,7 @@ namespace BradaLor
                 string value = trimmed.Substring(separator + 1).Trim();
                 if (key.Equals("HideAutoSkills", StringComparison.OrdinalIgnoreCase))
                 {
-                    foundSilentKey = true;
+                    foundHideAutoSkills = true;
                     if (!value.Equals("False", StringComparison.OrdinalIgnoreCase))
                         throw new GuardViolation("Embedded client auto-skill controls were hidden.");
                 }
@@ -428,7 +428,7 @@ namespace BradaLor
                     throw new GuardViolation("Embedded client auto-potions were enabled.");
                 }
             }
-            if (!foundSilentKey)
+            if (!foundHideAutoSkills)
                 throw new GuardViolation("Embedded client auto-skill display setting was removed.");
             if (!foundHoldTarget || !foundHideHoldTarget || !foundHideAssist)
                 throw new GuardViolation("Required Silent interface settings were removed.");

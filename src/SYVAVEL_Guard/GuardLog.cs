@@ -23,7 +23,7 @@ namespace BradaLor
             {
                 File.AppendAllText(_path,
                     DateTime.UtcNow.ToString("O") + " " + value + Environment.NewLine,
-                    new System.Text.UTF8Encoding(false));
+                    new UTF8Encoding(false));
             }
         }
     }

@@ -143,7 +143,7 @@ namespace BradaLor
                 items.Add("module-enumeration-unavailable");
             }
             items.Sort(StringComparer.Ordinal);
-            return CryptoTools.Sha256Hex(System.Text.Encoding.UTF8.GetBytes(string.Join("\n", items.ToArray())));
+            return CryptoTools.Sha256Hex(System.Text.Encoding.UTF8.GetBytes(string.Join("\n", items)));
         }
 
         internal static string ReportStatus(string token, string signal)

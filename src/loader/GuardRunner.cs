@@ -105,11 +105,9 @@ namespace BradaLor
                 FlushObservations();
                 if (_stop) return;
                 _status("Protection active. Starting Lineage II...");
-                string exe = SafePath(_settings.GamePath);
-                string workingDirectory = SafePath(_settings.GameWorkingDirectory);
                 var startInfo = new ProcessStartInfo();
-                startInfo.FileName = exe;
-                startInfo.WorkingDirectory = workingDirectory;
+                startInfo.FileName = SafePath(_settings.GamePath);
+                startInfo.WorkingDirectory = SafePath(_settings.GameWorkingDirectory);
                 startInfo.UseShellExecute = false;
                 _game = Process.Start(startInfo);
                 if (_game == null) throw new GuardViolation("Lineage II could not be started.");

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Threading;
 
 namespace BradaLor

@@ -1,6 +1,4 @@
 using System;
-using System.Security.Cryptography;
-using Microsoft.Win32;
 
 namespace BradaLor
 {
